@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using torneTec.Runtime.InstrumentManagement;
 
 namespace torneTec.Visualization.Layouter
 {

@@ -1,0 +1,9 @@
+namespace torneTec.Visualization.Layouter
+{
+  /// <summary>
+  /// Message handling of an instrument window
+  /// </summary>
+  public interface IMessageProcessing
+  {
+  }
+}

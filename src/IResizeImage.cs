@@ -1,0 +1,9 @@
+namespace torneTec.Visualization.Layouter
+{
+  /// <summary>
+  /// Image shown while an instrument is resized
+  /// </summary>
+  public interface IResizeImage
+  {
+  }
+}
