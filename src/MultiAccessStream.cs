@@ -88,7 +88,7 @@ namespace torneTec.Visualization.Layouter
 
                 if (this.IsManaged)
                 {
-                    bRet = this.managedStream.CanSeek;
+                    bRet = this.managedStream.CanRead;
                 }
                 else if (this.IsUnmanaged)
                 {
@@ -519,7 +519,7 @@ namespace torneTec.Visualization.Layouter
 
                 if (plibNewPosition != IntPtr.Zero)
                 {
-                    *(int*)plibNewPosition.ToPointer() = (int)this.managedStream.Position;
+                    *(long*)plibNewPosition.ToPointer() = this.managedStream.Position;
                 }
             }
             else if (this.IsUnmanaged)
