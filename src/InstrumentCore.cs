@@ -1,3 +1,5 @@
+using torneTec.Visualization.Instruments.Navigator;
+
 namespace torneTec.Visualization.Layouter
 {
     /// <summary>
@@ -28,6 +30,16 @@ namespace torneTec.Visualization.Layouter
         /// Instrument list that holds this instrument, null until one does.
         /// </summary>
         public InstrumentList ListContainedIn { get; internal set; }
+
+        /// <summary>
+        /// Navigator info of the instrument, null until a navigator gives it one.
+        /// </summary>
+        public InstrumentCoreNavigatorInfo NavigatorInfo { get; set; }
+
+        /// <summary>
+        /// True once the instrument is selected.
+        /// </summary>
+        public bool Selected { get; internal set; }
 
         /// <summary>
         /// Order index of this instrument.

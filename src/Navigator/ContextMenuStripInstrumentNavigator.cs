@@ -1,24 +1,7 @@
-using ASMViewing;
-using CMDialogAutomation;
 using torneTec.Runtime.Utility;
-using torneTec.Runtime.Utility.XGrid;
-using torneTec.UI.Dialogs;
-using torneTec.UI.Dialogs.Behaviors;
-using torneTec.Visualization.Designer.Controls;
-using torneTec.Visualization.Instruments.Behaviors.DesignTime;
-using torneTec.Visualization.Instruments.Behaviors.DesignTime.Annotations;
-using torneTec.Visualization.Instruments.Configuration;
-using torneTec.Visualization.Instruments.DataModel;
-using torneTec.Visualization.Instruments.Media;
 using torneTec.Visualization.Instruments.Navigator;
-using torneTec.Visualization.Instruments.Properties_;
-using torneTec.Visualization.Instruments.Troubleshooting;
-using torneTec.Visualization.Instruments.Utility;
-using torneTec.Visualization.Utility;
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
 using System.Windows.Forms;
 
 namespace torneTec.Visualization.Layouter.Navigator
