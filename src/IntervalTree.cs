@@ -422,9 +422,9 @@ namespace torneTec.Visualization.Layouter
         {
             var ret = new Multimap<int, InstrumentCore>();
             SortedList<int, InstrumentCore> orderedList = new SortedList<int, InstrumentCore>();
-            // Stab(10, 20, ...) searches min 10, max 18, and Stab(10, 10, ...) searches min 10,
-            // max 9.
-            var i = new Interval(x0, x0 == x1 ? x1 : x1 - 1);
+            // Stab(10, 20, ...) searches min 10, max 19, as Stab(10, 20) does, and Stab(10, 10, ...)
+            // searches the point 10.
+            var i = new Interval(x0, x0 == x1 ? x1 + 1 : x1);
             Find(ref ret, root, i);
 
             foreach (var value in ret.Values)

@@ -38,6 +38,10 @@ namespace Layouter.Tests
             var withChildren = tree.Stab(40, 90, true, true);
             Assert.Equal(new[] { 0, 1, 2 }, withChildren.Keys);
             Assert.Equal(new[] { a, b, child }, withChildren.Values);
+
+            Assert.Equal(new[] { b, c }, tree.Stab(120, 201, true).Values);
+            Assert.Equal(new[] { b, c }, tree.Stab(120, 201, true, true).Values);
+            Assert.Equal(new[] { c }, tree.Stab(200, 200, true).Values);
         }
 
         [Fact]
