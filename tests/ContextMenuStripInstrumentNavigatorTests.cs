@@ -9,38 +9,18 @@ namespace Layouter.Tests
     public class ContextMenuStripInstrumentNavigatorTests
     {
         [Fact]
-        public void ClickShowsTheWindowAndSelectsNodeAndInstrument()
-        {
-            var window = new TestWindow();
-            ServiceProvider.Instance.AddService<IInstrumentNavigatorWindow>(window);
-            try
-            {
-                var node = new TestNode();
-                var instrument = WithNavigatorInfo(node);
-                var menu = new ContextMenuStripInstrumentNavigator(instrument);
-                Assert.Equal("Select in Navigator", menu.Items[0].Text);
-
-                menu.Items[0].PerformClick();
-
-                Assert.True(window.Shown);
-                Assert.True(node.Selected);
-                Assert.True(instrument.Selected);
-            }
-            finally
-            {
-                ServiceProvider.Instance.RemoveService<IInstrumentNavigatorWindow>();
-            }
-        }
-
-        [Fact]
-        public void ClickWithoutWindowStillSelectsAndMissingPartsDoNothing()
+        public void ClickShowsTheWindowOnceRegisteredAndSelectsNodeAndInstrument()
         {
             var node = new TestNode();
             var instrument = WithNavigatorInfo(node);
-            new ContextMenuStripInstrumentNavigator(instrument).Items[0].PerformClick();
+            var menu = new ContextMenuStripInstrumentNavigator(instrument);
+            Assert.Equal("Select in Navigator", menu.Items[0].Text);
+            menu.Items[0].PerformClick();
             Assert.True(node.Selected);
             Assert.True(instrument.Selected);
 
+            var window = new TestWindow();
+            ServiceProvider.Instance.AddService<IInstrumentNavigatorWindow>(window);
             var withoutSink = WithNavigatorInfo(null);
             new ContextMenuStripInstrumentNavigator(withoutSink).Items[0].PerformClick();
             Assert.False(withoutSink.Selected);
@@ -50,6 +30,10 @@ namespace Layouter.Tests
             Assert.False(withoutInfo.Selected);
 
             new ContextMenuStripInstrumentNavigator(null).Items[0].PerformClick();
+            Assert.False(window.Shown);
+
+            menu.Items[0].PerformClick();
+            Assert.True(window.Shown);
         }
 
         private static InstrumentCore WithNavigatorInfo(INavigatorNotificationSink node)

@@ -35,15 +35,6 @@ namespace torneTec.Runtime.Utility
         }
 
         /// <summary>
-        /// Removes the service registered under a type.
-        /// </summary>
-        /// <typeparam name="T">Type the service is asked for by.</typeparam>
-        public void RemoveService<T>()
-        {
-            services.RemoveService(typeof(T));
-        }
-
-        /// <summary>
         /// Gets a registered service.
         /// </summary>
         /// <typeparam name="T">Type the service is asked for by.</typeparam>
