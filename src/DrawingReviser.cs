@@ -786,7 +786,7 @@ namespace torneTec.Visualization.Layouter
             {
                 SortedItemList sil = itemList.Values[i];
                 listRet.Insert(insertIndex, sil.m_Instrument);
-                InsertChilds(sil.m_ItemList, ref listRet, insertIndex);
+                InsertChilds(sil.m_ItemList, ref listRet, insertIndex + 1);
             }
         }
 
@@ -806,9 +806,8 @@ namespace torneTec.Visualization.Layouter
             foreach (SortedItemList sil in initialList.Values)
             {
                 retList.Add(sil.m_Instrument);
-                // Children are inserted at Count - 1, the position of the parent just added, which
-                // places them ahead of that parent in the result.
-                InsertChilds(sil.m_ItemList, ref retList, retList.Count - 1);
+                // Children are inserted at Count, right behind the parent just added.
+                InsertChilds(sil.m_ItemList, ref retList, retList.Count);
             }
             return retList;
         }
