@@ -151,11 +151,13 @@ namespace torneTec.Visualization.Layouter
                         {
                             ic.Position = new Rectangle(point.X, 0, ic.Position.Width, ic.Position.Height);
                             point.X += ic.Position.Width;
+                            point.Y = Math.Max(point.Y, ic.Position.Height);
                         }
                         else
                         {
                             ic.Position = new Rectangle(0, point.Y, ic.Position.Width, ic.Position.Height);
                             point.Y += ic.Position.Height;
+                            point.X = Math.Max(point.X, ic.Position.Width);
                         }
                     }
                 }
