@@ -327,6 +327,7 @@ namespace torneTec.Visualization.Layouter
         /// </summary>
         public override void Close()
         {
+            base.Close();
         }
 
         /// <summary>

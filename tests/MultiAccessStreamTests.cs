@@ -31,6 +31,9 @@ namespace Layouter.Tests
             Assert.Equal(Bytes.Length, copy.Position);
             copy.Position = 0;
             Assert.Equal(Bytes, ReadThroughIStream(copy, 10));
+
+            stream.Dispose();
+            Assert.False(stream.CanRead);
         }
 
         [Fact]
