@@ -510,11 +510,9 @@ namespace torneTec.Visualization.Layouter
           // The region always spans the full overlay from (0,0).
           m_WindowRegion = new Region(new Rectangle(0, 0, m_Size.Width, m_Size.Height));
 
-          // create the new handle for the window, to rescale this one
-          DefaultHRgn = m_WindowRegion.GetHrgn(Graphics);
-          // With a successful SetWindowRgn the system owns the region handle; DefaultHRgn still
-          // keeps the same value and deletes it on replacement or dispose.
-          Win32.SetWindowRgn(Handle, DefaultHRgn, false);
+          // create the new handle for the window, to rescale this one. With a successful
+          // SetWindowRgn the system owns the region handle, so it is not kept to be deleted.
+          Win32.SetWindowRgn(Handle, m_WindowRegion.GetHrgn(Graphics), false);
         }
       }
     }
