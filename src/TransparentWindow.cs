@@ -751,7 +751,8 @@ namespace torneTec.Visualization.Layouter
       // create the new handle for the window, to rescale this one
       IntPtr newHrgn = r.GetHrgn(Graphics);
 
-      IntPtr windowRegion = IntPtr.Zero;
+      // GetWindowRgn copies the window region into an existing region handle.
+      IntPtr windowRegion = m_WindowRegion.GetHrgn(Graphics);
       Win32.GetWindowRgn(Handle, windowRegion);
       Win32.SetWindowRgn(Handle, newHrgn, true);
       Win32.SetWindowRgn(Handle, windowRegion, true);
