@@ -211,6 +211,7 @@ namespace torneTec.Visualization.Layouter
       // itself.
       Region rgn = new Region(invalidRect);
       InvalidateRegion(rgn);
+      rgn.Dispose();
     }
 
     /// <summary>
