@@ -256,7 +256,7 @@ namespace torneTec.Visualization.Layouter
         /// </summary>
         private void CustomPropertyItemCollectionPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            foreach (var pth in propertyChangedInvocationList)
+            foreach (var pth in propertyChangedInvocationList.ToArray())
             {
                 pth.Invoke(this, e);
             }
@@ -301,7 +301,7 @@ namespace torneTec.Visualization.Layouter
         /// <param name="propertyName">The name of the changed property.</param>
         protected void OnPropertyChanged([CallerMemberName] string? propertyName = "")
         {
-            foreach (var pth in propertyChangedInvocationList)
+            foreach (var pth in propertyChangedInvocationList.ToArray())
             {
                 pth.Invoke(this, new PropertyChangedEventArgs(propertyName));
             }
