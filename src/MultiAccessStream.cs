@@ -740,9 +740,8 @@ namespace torneTec.Visualization.Layouter
         /// <param name="grfStatFlag"></param>
         public void Stat(out STATSTG pstatstg, int grfStatFlag)
         {
-            // A managed instance returns a zeroed STATSTG, so its cbSize is 0. Length reads the
-            // managed length directly instead.
-            pstatstg = new STATSTG();
+            // A managed instance returns only its size, the length of the managed stream.
+            pstatstg = new STATSTG { cbSize = this.IsManaged ? this.managedStream.Length : 0 };
 
             if (this.IsUnmanaged)
             {

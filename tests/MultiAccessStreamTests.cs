@@ -22,6 +22,8 @@ namespace Layouter.Tests
             IStream comStream = stream;
             comStream.Seek(0, 0, IntPtr.Zero);
             Assert.Equal(Bytes, ReadThroughIStream(comStream, 10));
+            comStream.Stat(out var stat, 1);
+            Assert.Equal(Bytes.Length, stat.cbSize);
 
             var formatter = new BinaryFormatter();
             var serialized = new MemoryStream();
