@@ -171,7 +171,7 @@ namespace torneTec.Visualization.Layouter
                 Left = null;
                 Right = null;
                 // Nodes built this way serve only as the sentinel head above the root.
-                Value = new Interval(0, 0);
+                Interval = new Interval(0, 0);
                 Red = true;
                 Data = new List<TValue>();
             }
@@ -180,7 +180,7 @@ namespace torneTec.Visualization.Layouter
             {
                 Left = null;
                 Right = null;
-                Value = interval;
+                Interval = interval;
                 Red = true;
                 Data = new List<TValue>();
             }
@@ -189,7 +189,7 @@ namespace torneTec.Visualization.Layouter
             {
                 Left = null;
                 Right = null;
-                Value = interval;
+                Interval = interval;
                 Red = true;
                 Data = new List<TValue> { value };
             }
@@ -206,13 +206,13 @@ namespace torneTec.Visualization.Layouter
             /// Recomputed on every read by walking the whole subtree, so it always reflects the
             /// current ends. A missing child counts as 0.
             /// </summary>
-            public int Max { get { return GetMax(Value.max, Left?.Max ?? 0, Right?.Max ?? 0); } }
+            public int Max { get { return GetMax(Interval.max, Left?.Max ?? 0, Right?.Max ?? 0); } }
 
             public bool Red { get; set; }
 
             public IntervalNode Right { get; set; }
 
-            public Interval Value { get; set; }
+            public Interval Interval { get; set; }
 
             #endregion
 
@@ -301,7 +301,7 @@ namespace torneTec.Visualization.Layouter
         public void Insert(Interval interval, TValue data)
         {
             var node = new IntervalNode(interval, data);
-            InsertTd(node);
+            InsertTopDown(node);
         }
 
         public bool Remove(Interval interval, TValue data)
@@ -315,7 +315,7 @@ namespace torneTec.Visualization.Layouter
                 // The sentinel head holds the root on its right, so rotations at the root need no
                 // special case.
                 var head = new IntervalNode(null);
-                IntervalNode gp = null;
+                IntervalNode match = null;
                 IntervalNode p = null;
                 IntervalNode q = head;
                 var dir = true;
@@ -324,21 +324,21 @@ namespace torneTec.Visualization.Layouter
                 while (q.GetDirNode(dir) != null)
                 {
                     var last = dir;
-                    var href = p;
+                    var grandparent = p;
                     p = q; // Advance next level
                     q = q.GetDirNode(dir);
                     // The walk does not stop at a match. It keeps going to the in-order neighbour,
                     // whose content replaces the matched node at the end.
-                    dir = q.Value < node.Value;
-                    if (q.Value == node.Value && q.Data.Contains(data))
+                    dir = q.Interval < node.Interval;
+                    if (q.Interval == node.Interval && q.Data.Contains(data))
                     {
-                        gp = q;
+                        match = q;
                         // If other values share the node, only this value is dropped and the node
-                        // stays, which is why gp is cleared.
+                        // stays, which is why match is cleared.
                         if (q.Data.Count > 1)
                         {
                             q.Data.Remove(data);
-                            gp = null;
+                            match = null;
                             found = true;
                         }
                     }
@@ -362,34 +362,34 @@ namespace torneTec.Visualization.Layouter
                                     s.Red = true;
                                     q.Red = true;
                                 }
-                                else if (href != null)
+                                else if (grandparent != null)
                                 {
-                                    var dir2 = href.Right == p;
+                                    var dir2 = grandparent.Right == p;
                                     if (IsRed(s.GetDirNode(last)))
                                     {
-                                        href.SetDirNode(dir2, RotateDouble(p, last));
+                                        grandparent.SetDirNode(dir2, RotateDouble(p, last));
                                     }
                                     else if (IsRed(s.GetDirNode(!last)))
                                     {
-                                        href.SetDirNode(dir2, Rotate(p, last));
+                                        grandparent.SetDirNode(dir2, Rotate(p, last));
                                     }
 
-                                    q.Red = href.GetDirNode(dir2).Red = true;
-                                    href.GetDirNode(dir2).Left.Red = false;
-                                    href.GetDirNode(dir2).Right.Red = false;
+                                    q.Red = grandparent.GetDirNode(dir2).Red = true;
+                                    grandparent.GetDirNode(dir2).Left.Red = false;
+                                    grandparent.GetDirNode(dir2).Right.Red = false;
                                 }
                             }
                         }
                     }
                 }
                 // Replace and remove
-                if (gp != null)
+                if (match != null)
                 {
                     // The last node reached has at most one child. Its interval and values move
                     // into the matched node, then its child is linked to p in its place.
-                    gp.Data.Clear();
-                    gp.Value = q.Value;
-                    gp.Data.AddRange(q.Data);
+                    match.Data.Clear();
+                    match.Interval = q.Interval;
+                    match.Data.AddRange(q.Data);
                     p.SetDirNode(p.GetDirNode(true) == q, q.GetDirNode(q.GetDirNode(false) == null));
                     found = true;
                 }
@@ -549,7 +549,7 @@ namespace torneTec.Visualization.Layouter
             var root = rootNode;
             if (root != null)
             {
-                if (root.Value.Overlaps(i))
+                if (root.Interval.Overlaps(i))
                 {
                     ret.AddRange(root.Data);
                 }
@@ -576,7 +576,7 @@ namespace torneTec.Visualization.Layouter
             var root = rootNode;
             if (root != null)
             {
-                if (root.Value.Overlaps(i))
+                if (root.Interval.Overlaps(i))
                 {
                     foreach (var item in root.Data)
                     {
@@ -608,7 +608,7 @@ namespace torneTec.Visualization.Layouter
             var root = rootNode;
             if (root != null)
             {
-                if (root.Value.Overlaps(i))
+                if (root.Interval.Overlaps(i))
                 {
                     // Stops at the first overlapping node here. When this node does not overlap, a
                     // match from the right subtree replaces one from the left, so no particular
@@ -630,7 +630,7 @@ namespace torneTec.Visualization.Layouter
         /// Help method to insert value in tree.
         /// </summary>
         /// <param name="nodeInsert">Item to insert.</param>
-        private void InsertTd(IntervalNode nodeInsert)
+        private void InsertTopDown(IntervalNode nodeInsert)
         {
             // Top-down insert: colours are flipped on the way down, so no fix-up pass back up is
             // needed.
@@ -686,7 +686,7 @@ namespace torneTec.Visualization.Layouter
 
                     // An equal interval merges into the existing node. found is false when p is
                     // the new node itself, so there is nothing to merge.
-                    if (p?.Value == nodeInsert.Value)
+                    if (p?.Interval == nodeInsert.Interval)
                     {
                         if (found)
                         {
@@ -699,7 +699,7 @@ namespace torneTec.Visualization.Layouter
                     }
 
                     last = dir;
-                    dir = p.Value < nodeInsert.Value;
+                    dir = p.Interval < nodeInsert.Interval;
                     if (ggp != null)
                     {
                         q = ggp;
@@ -711,7 +711,7 @@ namespace torneTec.Visualization.Layouter
 
                     if (p != null)
                     {
-                        if (p.Value == nodeInsert.Value)
+                        if (p.Interval == nodeInsert.Interval)
                         {
                             found = true;
                         }
@@ -776,8 +776,8 @@ namespace torneTec.Visualization.Layouter
             {
                 TranslateRecursive(node.Right, amount);
                 TranslateRecursive(node.Left, amount);
-                node.Value.min += amount;
-                node.Value.max += amount;
+                node.Interval.min += amount;
+                node.Interval.max += amount;
             }
         }
 
