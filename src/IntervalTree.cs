@@ -449,8 +449,7 @@ namespace torneTec.Visualization.Layouter
                     var index = value.GetOrderIndex();
                     if (value.Parent != null)
                     {
-                        var res = ((InstrumentCore)(value.Parent)).GetOrderIndex();
-                        index = index + res + 1;
+                        index += ((InstrumentCore)value.Parent).GetOrderIndex() + 1;
                     }
 
                     if (orderedList.Keys.Contains(index))
@@ -490,8 +489,7 @@ namespace torneTec.Visualization.Layouter
         /// </summary>
         internal void Clear()
         {
-            var current = root;
-            ClearSubTree(current);
+            ClearSubTree(root);
             root = null;
         }
 
@@ -546,22 +544,21 @@ namespace torneTec.Visualization.Layouter
         /// <param name="i">Interval that determines stab range.</param>
         private void Find(ref List<TValue> ret, IntervalNode rootNode, Interval i)
         {
-            var root = rootNode;
-            if (root != null)
+            if (rootNode != null)
             {
-                if (root.Interval.Overlaps(i))
+                if (rootNode.Interval.Overlaps(i))
                 {
-                    ret.AddRange(root.Data);
+                    ret.AddRange(rootNode.Data);
                 }
 
                 // The left subtree is entered only if some end in it reaches the query start. The
                 // right subtree is always visited.
-                if (root.Left != null && root.Left.Max >= i.min)
+                if (rootNode.Left != null && rootNode.Left.Max >= i.min)
                 {
-                    Find(ref ret, root.Left, i);
+                    Find(ref ret, rootNode.Left, i);
                 }
 
-                Find(ref ret, root.Right, i);
+                Find(ref ret, rootNode.Right, i);
             }
         }
 
@@ -573,12 +570,11 @@ namespace torneTec.Visualization.Layouter
         /// <param name="i">Interval that determines stab range.</param>
         private void Find(ref Multimap<int, InstrumentCore> ret, IntervalNode rootNode, Interval i)
         {
-            var root = rootNode;
-            if (root != null)
+            if (rootNode != null)
             {
-                if (root.Interval.Overlaps(i))
+                if (rootNode.Interval.Overlaps(i))
                 {
-                    foreach (var item in root.Data)
+                    foreach (var item in rootNode.Data)
                     {
                         InstrumentCore value = item as InstrumentCore;
                         if (value != null)
@@ -588,12 +584,12 @@ namespace torneTec.Visualization.Layouter
                     }
                 }
 
-                if (root.Left != null && root.Left.Max >= i.min)
+                if (rootNode.Left != null && rootNode.Left.Max >= i.min)
                 {
-                    Find(ref ret, root.Left, i);
+                    Find(ref ret, rootNode.Left, i);
                 }
 
-                Find(ref ret, root.Right, i);
+                Find(ref ret, rootNode.Right, i);
             }
         }
 
@@ -605,24 +601,23 @@ namespace torneTec.Visualization.Layouter
         /// <param name="i">Interval that determines stab range.</param>
         private void FindOne(ref TValue ret, IntervalNode rootNode, Interval i)
         {
-            var root = rootNode;
-            if (root != null)
+            if (rootNode != null)
             {
-                if (root.Interval.Overlaps(i))
+                if (rootNode.Interval.Overlaps(i))
                 {
                     // Stops at the first overlapping node here. When this node does not overlap, a
                     // match from the right subtree replaces one from the left, so no particular
                     // match is promised.
-                    ret = root.Data[0];
+                    ret = rootNode.Data[0];
                     return;
                 }
 
-                if (root.Left != null && root.Left.Max >= i.min)
+                if (rootNode.Left != null && rootNode.Left.Max >= i.min)
                 {
-                    FindOne(ref ret, root.Left, i);
+                    FindOne(ref ret, rootNode.Left, i);
                 }
 
-                FindOne(ref ret, root.Right, i);
+                FindOne(ref ret, rootNode.Right, i);
             }
         }
 

@@ -59,8 +59,7 @@ namespace torneTec.Visualization.Layouter
             }
             else
             {
-                var valueToAdd = new List<TValue> { value };
-                data.Add(key, valueToAdd);
+                data.Add(key, new List<TValue> { value });
             }
         }
 

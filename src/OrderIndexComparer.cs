@@ -15,8 +15,8 @@ namespace torneTec.Visualization.Layouter
 
 		public int Compare(KeyValuePair<InstrumentCore, Region> x, KeyValuePair<InstrumentCore, Region> y)
 		{
-			int ix = ((InstrumentList)x.Key.ListContainedIn).GetOrderIndex(x.Key.UniqueID);
-			int iy = ((InstrumentList)y.Key.ListContainedIn).GetOrderIndex(y.Key.UniqueID);
+			int ix = x.Key.ListContainedIn.GetOrderIndex(x.Key.UniqueID);
+			int iy = y.Key.ListContainedIn.GetOrderIndex(y.Key.UniqueID);
 			return (ix < iy ? -1 : (ix == iy ? 0 : 1));
 		}
 	}

@@ -35,10 +35,9 @@ namespace torneTec.Visualization.Layouter.Navigator
         }
         private void toolStripMenuItemSelectInNavigator_Click(object sender, EventArgs e)
         {
-            InstrumentCore currentInstrument = instrument;
             // A null instrument, NavigatorInfo or sink makes the click do nothing, without telling
             // the user.
-            if (currentInstrument != null && currentInstrument.NavigatorInfo != null)
+            if (instrument != null && instrument.NavigatorInfo != null)
             {
                 InstrumentCoreNavigatorInfo navigatorInfo = instrument.NavigatorInfo;
                 if (navigatorInfo?.NotificationSink != null)
