@@ -430,13 +430,13 @@ namespace torneTec.Visualization.Layouter
             {
                 // The bytes read are counted as the position change. The buffer is always filled
                 // from index 0.
-                long readBytes = this.managedStream.Position;
+                long startPosition = this.managedStream.Position;
                 this.managedStream.Read(pv, 0, cb);
 
                 // A zero pointer means the caller does not want the count.
                 if (pcbRead != IntPtr.Zero)
                 {
-                    *(int*)pcbRead.ToPointer() = (int)(this.managedStream.Position - readBytes);
+                    *(int*)pcbRead.ToPointer() = (int)(this.managedStream.Position - startPosition);
                 }
             }
             else if (this.IsUnmanaged)
@@ -496,10 +496,10 @@ namespace torneTec.Visualization.Layouter
             else if (this.IsUnmanaged)
             {
                 // lRet is a stack local, so it can take the new position without pinning.
-                IntPtr pIntPtr = new IntPtr(&lRet); // Is passed as 'plibNewPosition' argument.
+                IntPtr plibNewPosition = new IntPtr(&lRet);
                 // SeekOrigin Begin, Current and End have the same values, 0, 1 and 2, as the COM
                 // seek origins, so the cast maps them directly.
-                this.unmanagedStream.Seek(offset, ((int)origin), pIntPtr);
+                this.unmanagedStream.Seek(offset, (int)origin, plibNewPosition);
             }
 
             return lRet;
@@ -580,12 +580,12 @@ namespace torneTec.Visualization.Layouter
             if (this.IsManaged)
             {
                 // The bytes written are counted as the position change.
-                long writtenBytes = this.managedStream.Position;
+                long startPosition = this.managedStream.Position;
                 this.managedStream.Write(pv, 0, cb);
 
                 if (pcbWritten != IntPtr.Zero)
                 {
-                    *(int*)pcbWritten.ToPointer() = (int)(this.managedStream.Position - writtenBytes);
+                    *(int*)pcbWritten.ToPointer() = (int)(this.managedStream.Position - startPosition);
                 }
             }
             else if (this.IsUnmanaged)
