@@ -17,7 +17,7 @@ namespace torneTec.Visualization.Layouter
     public sealed class DrawingReviser : TopWindowElement, IDisposable
     {
         #region fields
-        private bool m_AboardShow = false;
+        private bool m_AbortShow = false;
         private bool m_ClipThreadStarted = false;
         private IRedBorderInfoEvents m_RedBorderInfoEvents;
         private delegate List<InstrumentCore> ApplyGlobalClipDelegate(Rectangle areaRect);
@@ -67,7 +67,7 @@ namespace torneTec.Visualization.Layouter
         }
 
         /// <summary>
-        /// Handles the result of an asynchronous ApplyGlobalClip_1 call; the delegate must be
+        /// Handles the result of an asynchronous QueryWindowedInstruments call; the delegate must be
         /// passed as the async state. Regions are reset only if showing was not aborted, and the
         /// started flag is cleared afterwards.
         /// </summary>
@@ -76,9 +76,9 @@ namespace torneTec.Visualization.Layouter
             ApplyGlobalClipDelegate globalClip = (ApplyGlobalClipDelegate)ar.AsyncState;
             List<InstrumentCore> instrListNiw = globalClip.EndInvoke(ar);
 
-            if (!m_AboardShow)
+            if (!m_AbortShow)
             {
-                ApplyGlobalClip_2(instrListNiw);
+                ResetWindowRegions(instrListNiw);
             }
             m_ClipThreadStarted = false;
         }
@@ -850,14 +850,14 @@ namespace torneTec.Visualization.Layouter
             return result;
         }
 
-        private List<InstrumentCore> ApplyGlobalClip_1(Rectangle areaRect)
+        private List<InstrumentCore> QueryWindowedInstruments(Rectangle areaRect)
         {
             List<InstrumentCore> overlappedInstruments = QueryOverlappingInstruments(areaRect, true, false);
             List<InstrumentCore> instrListNiw = GetWindowedInstruments(overlappedInstruments);
             return instrListNiw;
         }
 
-        private void ApplyGlobalClip_2(List<InstrumentCore> instrListNiw)
+        private void ResetWindowRegions(List<InstrumentCore> instrListNiw)
         {
             foreach (InstrumentCore ic in instrListNiw)
             {
