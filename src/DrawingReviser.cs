@@ -61,9 +61,8 @@ namespace torneTec.Visualization.Layouter
         /// </summary>
         internal int ApplyGlobalClipAsync(Rectangle areaRect, bool bShow)
         {
-            int ret = -1;
             ApplyGlobalClip(areaRect, false);
-            return ret;
+            return -1;
         }
 
         /// <summary>
@@ -118,20 +117,20 @@ namespace torneTec.Visualization.Layouter
             if (m_GrabberBitmap == null && size.Width != 0 && size.Height != 0)
             {
                 m_GrabberBitmap = new Bitmap(size.Width, size.Height);
-                GraphicsPath pat = new GraphicsPath();
+                GraphicsPath path = new GraphicsPath();
                 Rectangle rect = new Rectangle(Point.Empty, size);
-                pat.AddRectangle(rect);
+                path.AddRectangle(rect);
 
                 Color centerColor = SystemColors.ControlDarkDark;
                 Color surroundColor = SystemColors.Control;
                 Color[] surroundColors = { centerColor };
-                PathGradientBrush pgbush = new PathGradientBrush(pat);
-                pgbush.CenterColor = surroundColor;
-                pgbush.SurroundColors = surroundColors;
-                pgbush.FocusScales = new PointF(0.5f, 0.5f);
+                PathGradientBrush brush = new PathGradientBrush(path);
+                brush.CenterColor = surroundColor;
+                brush.SurroundColors = surroundColors;
+                brush.FocusScales = new PointF(0.5f, 0.5f);
 
                 Graphics gfx = Graphics.FromImage(m_GrabberBitmap);
-                gfx.FillRectangle(pgbush, rect);
+                gfx.FillRectangle(brush, rect);
                 gfx.Dispose();
             }
             return m_GrabberBitmap;
@@ -191,7 +190,7 @@ namespace torneTec.Visualization.Layouter
         {
             // Reclips the whole container area after the red-border state changes, because borders
             // shown or hidden alter what lies over native windows.
-            ApplyGlobalClip(((ContainerWindow) m_ContainerWindow).Position,false);
+            ApplyGlobalClip(m_ContainerWindow.Position,false);
         }
 
         public void Dispose()
@@ -465,9 +464,8 @@ namespace torneTec.Visualization.Layouter
                         foundMore = false;
                         foreach (InstrumentCore ic in indirectIntersected)
                         {
-                            Rectangle ar = ic.Position;
-                            SortedList<int, InstrumentCore> ir = QueryForOverlappingInstruments(ar, bAddChilds);
-                            foreach (InstrumentCore overlappingIc in ir.Values)
+                            SortedList<int, InstrumentCore> nextPassIcs = QueryForOverlappingInstruments(ic.Position, bAddChilds);
+                            foreach (InstrumentCore overlappingIc in nextPassIcs.Values)
                             {
                                 if (!mainOverlappedInstruments.ContainsKey(overlappingIc.UniqueID) && !tmpIndirectIntersected.Contains(overlappingIc))
                                 {
@@ -490,9 +488,9 @@ namespace torneTec.Visualization.Layouter
                     while (foundMore);
                 }
             }
-            List<InstrumentCore> ll = new List<InstrumentCore>();
-            ll.AddRange(mainOverlappedInstruments.Values);
-            return ll;
+            List<InstrumentCore> result = new List<InstrumentCore>();
+            result.AddRange(mainOverlappedInstruments.Values);
+            return result;
         }
         /// <summary>
         /// Same as the recursive overload, but only one extra layer of indirect overlaps is added;
@@ -538,9 +536,9 @@ namespace torneTec.Visualization.Layouter
                     }
                 }
             }
-            List<InstrumentCore> ll = new List<InstrumentCore>();
-            ll.AddRange(mainOverlappedInstruments.Values);
-            return ll;
+            List<InstrumentCore> result = new List<InstrumentCore>();
+            result.AddRange(mainOverlappedInstruments.Values);
+            return result;
         }
 
         /// <summary>
@@ -595,27 +593,14 @@ namespace torneTec.Visualization.Layouter
         {   
             if (isClipPossible(clipInstrument, overlappedInstrument))
             {
-                if (clipInstrument.Parent != null)
+                Point scrollOffset = m_ContainerWindow.ScrollManager.ScrollOffset;
+                foreach (NativeInstrumentWindow niw in clipInstrument.NativeWindows)
                 {
-                    object clipParentName = clipInstrument.Parent.Name;
-                }
-                if (overlappedInstrument.Parent != null)
-                {
-                    object overlappedParentName = overlappedInstrument.Parent.Name;
-                }
-                NativeInstrumentWindow niw = null;
-                Point scrollOffset = ((ContainerWindow)m_ContainerWindow).ScrollManager.ScrollOffset;
-                foreach (NativeInstrumentWindow iNiw in clipInstrument.NativeWindows)
-                {
-                    niw = iNiw;
-                    InstrumentCore overlappedNiw = overlappedInstrument;
                     // Fully transparent instruments cover nothing, so nothing is cut out of the
                     // lower window.
-                    if (!overlappedNiw.IsCompletelyTransparent)
+                    if (!overlappedInstrument.IsCompletelyTransparent)
                     {
-                        Rectangle myWindowRect = niw.WindowRect;
-                        Rectangle myWindow = new Rectangle(myWindowRect.Location, niw.WindowRect.Size);
-                        Rectangle window = Rectangle.Intersect(myWindow, overlappedNiw.ClientPosition);
+                        Rectangle window = Rectangle.Intersect(niw.WindowRect, overlappedInstrument.ClientPosition);
                         if (window != Rectangle.Empty)
                         {
                             Region bounds = new Region(window);
@@ -623,12 +608,12 @@ namespace torneTec.Visualization.Layouter
                             // the full instrument rectangle minus its visible region, shifted from
                             // instrument-relative to container coordinates by its position less
                             // the scroll offset, is removed from the overlap area.
-                            if (overlappedNiw.IsPartiallyTransparent)
+                            if (overlappedInstrument.IsPartiallyTransparent)
                             {
-                                Region visibleRegions = overlappedNiw.VisibleRegion.Clone();
-                                Region nonTransparentRegions = new Region(new Rectangle(0, 0, overlappedNiw.Position.Width, overlappedNiw.Position.Height));
+                                Region visibleRegions = overlappedInstrument.VisibleRegion.Clone();
+                                Region nonTransparentRegions = new Region(new Rectangle(0, 0, overlappedInstrument.Position.Width, overlappedInstrument.Position.Height));
                                 nonTransparentRegions.Exclude(visibleRegions);
-                                nonTransparentRegions.Translate(-scrollOffset.X + overlappedNiw.Position.X, -scrollOffset.Y + overlappedNiw.Position.Y);
+                                nonTransparentRegions.Translate(-scrollOffset.X + overlappedInstrument.Position.X, -scrollOffset.Y + overlappedInstrument.Position.Y);
                                 bounds.Exclude(nonTransparentRegions);
                                 visibleRegions.Dispose();
                                 nonTransparentRegions.Dispose();
@@ -882,7 +867,6 @@ namespace torneTec.Visualization.Layouter
                     {
                         RectangleF bounding = areaRegion.GetBounds(gfx);
                         Rectangle areaRect = new Rectangle((int)bounding.Left, (int)bounding.Top, (int)bounding.Width, (int)bounding.Height);
-                        ScrollManager scrollMgt = ((ContainerWindow)m_InstrContainer.ContainerWindow).ScrollManager;
                         List<InstrumentCore> overlappedInstruments = QueryOverlappingInstruments(areaRect, true, overlapRecursive);
                         List<InstrumentCore> instrListNiw = GetWindowedInstruments(overlappedInstruments);
                         if (instrListNiw.Count > 0)
