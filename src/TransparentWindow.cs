@@ -26,10 +26,10 @@ namespace torneTec.Visualization.Layouter
     /// Nesting counter, not a flag: each AllowInvalidate = false adds one, each true removes one,
     /// and invalidation resumes only when it is back at zero.
     /// </summary>
-    private int m_bNotAllowInvalidate = 0;
+    private int m_NotAllowInvalidate = 0;
     private Graphics m_gfx = null;
     private Region m_WindowRegion = null;
-    private IntPtr m_ptrRet = IntPtr.Zero;
+    private IntPtr m_Handle = IntPtr.Zero;
     private InstrRegionType m_CurrentRegion = InstrRegionType.regHostport;
     private IntPtr m_DefaultHrgn = IntPtr.Zero;
     private bool m_bVisible = false;
@@ -78,19 +78,19 @@ namespace torneTec.Visualization.Layouter
     /// </summary>
     public bool AllowInvalidate
     {
-      get { return m_bNotAllowInvalidate == 0; }
+      get { return m_NotAllowInvalidate == 0; }
       set
       {
         // Extra true assignments are absorbed once the counter is zero, so it never goes negative.
         if (value == true)
         {
-          if (m_bNotAllowInvalidate > 0)
+          if (m_NotAllowInvalidate > 0)
           {
-            m_bNotAllowInvalidate--;
+            m_NotAllowInvalidate--;
           }
         }
         else
-          m_bNotAllowInvalidate++;
+          m_NotAllowInvalidate++;
       }
     }
 
@@ -554,7 +554,6 @@ namespace torneTec.Visualization.Layouter
         // Created once and cached; after dispose it is not created again and may be null.
         if (!m_Disposed && m_gfx == null)
         {
-          IntPtr dummy = this.Handle;
           m_gfx = Graphics.FromHwnd(this.Handle);
         }
 
@@ -570,11 +569,11 @@ namespace torneTec.Visualization.Layouter
       get
       {
         // The native handle is read once and cached.
-        if ((m_TransparentWin32Window != null) && (m_ptrRet == IntPtr.Zero))
+        if ((m_TransparentWin32Window != null) && (m_Handle == IntPtr.Zero))
         {
-          m_ptrRet = new IntPtr(m_TransparentWin32Window.Handle);
+          m_Handle = new IntPtr(m_TransparentWin32Window.Handle);
         }
-        return m_ptrRet;
+        return m_Handle;
       }
     }
     /// <summary>
