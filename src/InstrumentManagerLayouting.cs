@@ -82,11 +82,11 @@ namespace torneTec.Visualization.Layouter
                     // The instrument is moved to the origin first, so ic.Position.Bottom below
                     // equals its height.
                     ic.Position = new Rectangle(Point.Empty, ic.Position.Size);
-                    var flag = false;
+                    var placed = false;
 
                     // Candidate columns are tried every stepWidth pixels, and only where the
                     // instrument still fits inside the current width.
-                    for (var i = 0; i <= point.X - ic.Position.Width && !flag; i = i + stepWidth)
+                    for (var i = 0; i <= point.X - ic.Position.Width && !placed; i = i + stepWidth)
                     {
 
                         var intervalTreeHBand = new IntervalTree<InstrumentCore>();
@@ -94,23 +94,22 @@ namespace torneTec.Visualization.Layouter
                         // so neighbours that only touch an edge do not block. For i = 0 and width
                         // 100 the range is [1, 99], and an element stored from 100 to 199 is not
                         // hit.
-                        var tmp = container.ToplevelInstrumentsTree.Stab(i + 1,
+                        var hits = container.ToplevelInstrumentsTree.Stab(i + 1,
                             i + ic.Position.Width);
 
-                        foreach (var item in tmp)
+                        foreach (var item in hits)
                         {
-                            var itemTmp = item;
                             // The instrument itself is skipped because it may still be in the tree
                             // at its old place.
-                            if (itemTmp != ic)
+                            if (item != ic)
                             {
                                 intervalTreeHBand.Insert(
-                                    new Interval(itemTmp.Position.Top, itemTmp.Position.Bottom),
-                                    itemTmp);
+                                    new Interval(item.Position.Top, item.Position.Bottom),
+                                    item);
                             }
                         }
 
-                        tmp.Clear();
+                        hits.Clear();
                         var y = 0;
                         while (y <= point.Y - ic.Position.Height)
                         {
@@ -120,7 +119,7 @@ namespace torneTec.Visualization.Layouter
                             {
                                 ic.Position = new Rectangle(i, y, ic.Position.Width,
                                     ic.Position.Height);
-                                flag = true;
+                                placed = true;
                                 break;
                             }
 
@@ -139,15 +138,15 @@ namespace torneTec.Visualization.Layouter
                     // width/height closer to 16:9. Ties go down. For an area of 1600x900 and a
                     // 200x300 element, right gives 2.0 (off by 0.22) and down gives 1.33 (off by
                     // 0.44), so it goes right.
-                    if (!flag)
+                    if (!placed)
                     {
-                        var rectAddRight = point.X + ic.Position.Width;
+                        var widthAddRight = point.X + ic.Position.Width;
                         var heightAddRight = point.Y;
-                        var rectAddToBottom = point.X;
+                        var widthAddToBottom = point.X;
                         var heightAddToBottom = point.Y + ic.Position.Height;
-                        var value = (float)(rectAddRight) / (float)heightAddRight;
-                        var valueAddToBottom = (float)rectAddToBottom / heightAddToBottom;
-                        if (Math.Abs(value - ratio) < Math.Abs(valueAddToBottom - ratio))
+                        var valueAddRight = (float)widthAddRight / heightAddRight;
+                        var valueAddToBottom = (float)widthAddToBottom / heightAddToBottom;
+                        if (Math.Abs(valueAddRight - ratio) < Math.Abs(valueAddToBottom - ratio))
                         {
                             ic.Position = new Rectangle(point.X, 0, ic.Position.Width, ic.Position.Height);
                             point.X += ic.Position.Width;
