@@ -113,7 +113,7 @@ namespace torneTec.Visualization.Layouter
 		public PropExchangeStraight()  : base(null)
 		{
 			IStream stream = null;
-			Win32.CreateStreamOnHGlobal(new IntPtr(0), true, out stream);
+			Win32.CreateStreamOnHGlobal(IntPtr.Zero, true, out stream);
 			m_sStream.m_piStream = stream;
 			m_sStream.m_lActPos = 0;
 			m_sStream.m_lDataSize = 0;
@@ -145,7 +145,7 @@ namespace torneTec.Visualization.Layouter
 			if (m_listStorages.Count > 0)
 			{
 				IStream stream = null;
-			    IntPtr tReserved = new IntPtr(0); 
+			    IntPtr tReserved = IntPtr.Zero; 
 				switch (om)
 				{
 				case STORAGE_OPEN_MODE.STORAGE_OPEN:
@@ -181,7 +181,7 @@ namespace torneTec.Visualization.Layouter
 			{
 				IStorage storage = null;
 				IStorage receivedStorage = null;
-				IntPtr tReserved = new IntPtr(0);
+				IntPtr tReserved = IntPtr.Zero;
 				switch (om)
 				{
 				case STORAGE_OPEN_MODE.STORAGE_OPEN:
