@@ -239,10 +239,10 @@ namespace torneTec.Visualization.Layouter
         {
             // A string property called "Name" with a non-empty value overrides the item name in
             // displays such as list captions.
-            if (items.FirstOrDefault(i => i.Name == "Name") is CustomPropertyString name)
+            if (items.FirstOrDefault(i => i.Name == "Name") is CustomPropertyString nameProperty)
             {
-                var temp = name.PropertyValue as string ?? string.Empty;
-                return string.IsNullOrEmpty(temp) ? Name : temp;
+                var value = nameProperty.PropertyValue as string ?? string.Empty;
+                return string.IsNullOrEmpty(value) ? Name : value;
             }
             return Name;
         }
@@ -256,15 +256,15 @@ namespace torneTec.Visualization.Layouter
         /// </summary>
         private void CustomPropertyItemCollectionPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            foreach (var pth in propertyChangedInvocationList.ToArray())
+            foreach (var handler in propertyChangedInvocationList.ToArray())
             {
-                pth.Invoke(this, e);
+                handler.Invoke(this, e);
             }
         }
 
         #endregion
 
-        #region INotifyPropertyPanged members
+        #region INotifyPropertyChanged members
         event PropertyChangedEventHandler INotifyPropertyChanged.PropertyChanged
         {
             add
@@ -301,9 +301,9 @@ namespace torneTec.Visualization.Layouter
         /// <param name="propertyName">The name of the changed property.</param>
         protected void OnPropertyChanged([CallerMemberName] string? propertyName = "")
         {
-            foreach (var pth in propertyChangedInvocationList.ToArray())
+            foreach (var handler in propertyChangedInvocationList.ToArray())
             {
-                pth.Invoke(this, new PropertyChangedEventArgs(propertyName));
+                handler.Invoke(this, new PropertyChangedEventArgs(propertyName));
             }
         }
         #endregion
