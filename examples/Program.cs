@@ -10,7 +10,7 @@ using torneTec.Visualization.Layouter.Navigator;
 namespace LayouterExample
 {
     /// <summary>
-    /// Uses each job of the Layouter library once and prints what came back.
+    /// Uses each part of the Layouter library once and prints what came back.
     /// </summary>
     internal static class Program
     {
